@@ -18,6 +18,9 @@ sealed class Harness : IDisposable
     static readonly string Work = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "piPDF", "work");
     readonly string[] workBefore = Directory.Exists(Work) ? Directory.GetDirectories(Work) : new string[0];
     public MainForm Form = null!;
+    readonly Queue<Action<Form>> fills = new();
+    readonly System.Windows.Forms.Timer dialogs = new() { Interval = 100 };
+    Form? lastDialog;
 
     // Mono's WinForms posts every await's continuation to the thread that made its first control, so
     // all tests share one UI thread.
@@ -48,10 +51,6 @@ sealed class Harness : IDisposable
         done.Wait();
         if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
     }
-
-    readonly Queue<Action<Form>> fills = new();
-    readonly System.Windows.Forms.Timer dialogs = new() { Interval = 100 };
-    Form? lastDialog;
 
     Harness()
     {
@@ -116,12 +115,11 @@ sealed class Harness : IDisposable
     }
 
     // Shows the window, as Program does, and waits until it shows the given PDF.
-    public MainForm Show(string? pdf = null)
+    public void Show(string? pdf = null)
     {
         Form = new MainForm { LoadedPdf = pdf };
         Form.Show();
         if (pdf != null) WaitFor(() => PageLabel.StartsWith("第1/"));
-        return Form;
     }
 
     public T Get<T>(string field) =>

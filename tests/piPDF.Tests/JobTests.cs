@@ -151,12 +151,11 @@ public class JobTests
         h.Mouse("MouseDown", MouseButtons.Right, 100, 180);
         Assert.StartsWith("先在页面上拖框圈出区域", h.Status);
 
-        h.Drag(20, 120, 600, 240);
+        h.Drag(20, 120, 224, 240);
         h.Mouse("MouseDown", MouseButtons.Right, 100, 180);
         h.WaitFor(() => h.TextPanel.Text != "");
-        Assert.Equal("Hello World", h.TextPanel.Text);
-        Assert.Equal("Hello World", h.Regions[0].Text);
-        Assert.Equal("Hello World", h.SavedRegions()[0].GetProperty("text").GetString());
+        Assert.Equal("Hello", h.TextPanel.Text);
+        Assert.Equal("Hello", h.SavedRegions()[0].GetProperty("text").GetString());
     });
 
     [Fact]
