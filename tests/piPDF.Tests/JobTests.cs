@@ -207,7 +207,7 @@ public class JobTests
     });
 
     [Fact]
-    public void DeletePage_DropsItsBoxesAndMovesLaterOnesUp_ButNotTheLastPage() => Harness.Run(h =>
+    public void DeletePage_DropsItsBoxesAndMovesLaterOnesUp_ButNotTheLastPageNorDuringOcr() => Harness.Run(h =>
     {
         h.Show(h.Pdf("delpage", "One", "Two", "Three"));
         foreach (var text in new[] { "one", "two", "three" })
@@ -217,6 +217,12 @@ public class JobTests
             h.Click("btnNext");
         }
         h.Click("btnPrev");
+        h.Mouse("MouseDown", MouseButtons.Right, 50, 50);
+        h.Click("btnDelPage");
+        Assert.Equal("正在识别框，等识别完再删页。", h.Status);
+        h.WaitFor(() => !h.Get<bool>("ocrBusy"));
+        Assert.Empty(h.Dialogs);
+
         h.Answer(Harness.Accept);
         h.Click("btnDelPage");
         h.WaitFor(() => h.Status.StartsWith("已删除第2页"));
