@@ -177,9 +177,12 @@ sealed class Harness : IDisposable
         var page = Get<List<Page>>("pages")[Get<int>("cur")];
         float s = Math.Min((float)pic.Width / page.Iw, (float)pic.Height / page.Ih);
         var at = new Point((int)Math.Ceiling((pic.Width - page.Iw * s) / 2 + x * s), (int)Math.Ceiling((pic.Height - page.Ih * s) / 2 + y * s));
-        typeof(Control).GetMethod("On" + evt, BindingFlags.NonPublic | BindingFlags.Instance)!
-            .Invoke(pic, new object[] { new MouseEventArgs(button, 1, at.X, at.Y, 0) });
+        Raise(pic, evt, new MouseEventArgs(button, 1, at.X, at.Y, 0));
     }
+
+    // Raises a control's event as Windows Forms does, through its protected On<evt> method.
+    public static void Raise(Control control, string evt, EventArgs args) =>
+        typeof(Control).GetMethod("On" + evt, BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(control, new object[] { args });
 
     public void Drag(float x0, float y0, float x1, float y1)
     {

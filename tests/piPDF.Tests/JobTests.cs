@@ -93,8 +93,7 @@ public class JobTests
         var pdf = h.Pdf("reopen", "One", "Two");
         h.Show();
         var drop = new DataObject(DataFormats.FileDrop, new[] { pdf });
-        typeof(Control).GetMethod("OnDragDrop", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
-            .Invoke(h.Form, new object[] { new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy) });
+        Harness.Raise(h.Form, "DragDrop", new DragEventArgs(drop, 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
         h.WaitFor(() => h.PageLabel == "第1/2页");
         h.Drag(20, 20, 200, 150);
         File.Delete(Path.Combine(h.WorkDir, "pages", "p-2.png"));
