@@ -118,6 +118,7 @@ sealed class MainForm : Form
 
     async Task OpenPdf(string path, bool force)
     {
+        var prev = (pdfPath, workDir, note);
         pdfPath = path;
         // 源文件独立：每份源文件一个唯一的工作目录
         //   = 文件名（去扩展名） + 路径算出来的短指纹（路径 MD5 的前8位）
@@ -143,7 +144,7 @@ sealed class MainForm : Form
         // page images and boxes.
         if (!File.Exists(dataJson))
         {
-            if (!await RunPrep(path)) return;
+            if (!await RunPrep(path)) { (pdfPath, workDir, note) = prev; return; }
         }
 
         LoadData(dataJson);
@@ -207,9 +208,8 @@ sealed class MainForm : Form
 
             // 复制到原文件同目录，原名+"-decrypted"后缀
             var sameDir = Path.Combine(Path.GetDirectoryName(pdf)!, Path.GetFileNameWithoutExtension(pdf) + "-decrypted.pdf");
-            try { File.Copy(decrypted, sameDir, overwrite: true); } catch { }
-
-            note = "原文件加密、空口令可解，已存解密版在其原文件夹。";
+            try { File.Copy(decrypted, sameDir, overwrite: true); note = "原文件加密、空口令可解，已存解密版在其原文件夹。"; }
+            catch { note = "原文件加密、空口令可解，解密版未能存入其原文件夹。"; }
             renderPdf = decrypted;
         }
 
@@ -564,7 +564,7 @@ sealed class MainForm : Form
     {
         cur = i;
         selRegion = null;
-        using var fs = new MemoryStream(File.ReadAllBytes(pages[i].Img));
+        var fs = new MemoryStream(File.ReadAllBytes(pages[i].Img));
         // The previous page bitmap is released before it is replaced, so flipping pages does not
         // pile up GDI images.
         pic.Image?.Dispose();

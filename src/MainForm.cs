@@ -147,6 +147,7 @@ sealed class MainForm : Form
 
     async Task OpenPdf(string path, bool force = false)
     {
+        var prev = (pdfPath, workDir, note);
         pdfPath = path;
         var hash = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes(path))).Substring(0, 8);
         var tag = Path.GetFileNameWithoutExtension(path) + "-" + hash;
@@ -165,7 +166,7 @@ sealed class MainForm : Form
 
         if (!File.Exists(dataJson))
         {
-            if (!await RunPrep(path)) return;
+            if (!await RunPrep(path)) { (pdfPath, workDir, note) = prev; return; }
         }
 
         LoadData(dataJson);
@@ -212,8 +213,8 @@ sealed class MainForm : Form
             // 成功解密 → 保存一份解密版到原文件夹（加后缀，原件不动）
             var savePath = Path.Combine(Path.GetDirectoryName(pdf) ?? "",
                 Path.GetFileNameWithoutExtension(pdf) + "-decrypted.pdf");
-            try { File.Copy(decWork, savePath, true); } catch { }
-            note = "原文件加密、空口令可解，已存解密版在其原文件夹。";
+            try { File.Copy(decWork, savePath, true); note = "原文件加密、空口令可解，已存解密版在其原文件夹。"; }
+            catch { note = "原文件加密、空口令可解，解密版未能存入其原文件夹。"; }
             src = decWork;
         }
 
@@ -621,14 +622,12 @@ sealed class MainForm : Form
     {
         cur = i;
         selRegion = null;
-        using (var fs = new MemoryStream(File.ReadAllBytes(pages[i].Img)))
-        {
-            pic.Image?.Dispose();
-            pic.Image = new Bitmap(fs);
-            lblPage.Text = $"第{i + 1}/{pages.Count}页";
-            SelectRegion(null);
-            UpdateStatus();
-        }
+        var fs = new MemoryStream(File.ReadAllBytes(pages[i].Img));
+        pic.Image?.Dispose();
+        pic.Image = new Bitmap(fs);
+        lblPage.Text = $"第{i + 1}/{pages.Count}页";
+        SelectRegion(null);
+        UpdateStatus();
     }
 
     void UpdateStatus()

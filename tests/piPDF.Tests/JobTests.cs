@@ -64,8 +64,15 @@ public class JobTests
         h.Click("btnOpen");
         h.WaitFor(() => h.Status.StartsWith("加密待口令"));
         Assert.StartsWith("加密待口令|", h.Dialogs[1]);
-        Assert.False(File.Exists(Path.Combine(h.WorkDir, "data.json")));
-        Assert.Empty(Pngs(h));
+        var lockedDir = Directory.GetDirectories(Path.GetDirectoryName(h.WorkDir)!, "locked-*").Single();
+        Assert.False(File.Exists(Path.Combine(lockedDir, "data.json")));
+        Assert.Empty(Directory.GetFiles(Path.Combine(lockedDir, "pages"), "*.png"));
+
+        h.Drag(20, 20, 200, 150);
+        Assert.StartsWith("open.pdf | 本页框 1", h.Status);
+        Assert.Contains("已存解密版", h.Status);
+        Assert.Single(h.SavedRegions());
+        Assert.False(File.Exists(Path.Combine(lockedDir, "regions.json")));
     });
 
     [Fact]
