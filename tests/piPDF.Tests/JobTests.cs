@@ -6,7 +6,7 @@ namespace PiPdf.Tests;
 
 public class JobTests
 {
-    static string[] Pngs(Harness h) => Directory.GetFiles(Path.Combine(h.WorkDir, "pages"), "*.png");
+    static string[] Pngs(string workDir) => Directory.GetFiles(Path.Combine(workDir, "pages"), "*.png");
 
     [Fact]
     public void Start_OpensThePdfGivenOnTheCommandLine() => Harness.Run(h =>
@@ -37,7 +37,7 @@ public class JobTests
         h.Click("btnOpen");
         h.WaitFor(() => h.PageLabel == "第1/3页");
 
-        Assert.Equal(3, Pngs(h).Length);
+        Assert.Equal(3, Pngs(h.WorkDir).Length);
         using var data = JsonDocument.Parse(File.ReadAllText(Path.Combine(h.WorkDir, "data.json")));
         var first = data.RootElement.GetProperty("pages")[0];
         Assert.Equal(("p-1.png", 625, 417), (first.GetProperty("img").GetString(), first.GetProperty("iw").GetInt32(), first.GetProperty("ih").GetInt32()));
@@ -66,7 +66,7 @@ public class JobTests
         Assert.StartsWith("加密待口令|", h.Dialogs[1]);
         var lockedDir = Directory.GetDirectories(Path.GetDirectoryName(h.WorkDir)!, "locked-*").Single();
         Assert.False(File.Exists(Path.Combine(lockedDir, "data.json")));
-        Assert.Empty(Directory.GetFiles(Path.Combine(lockedDir, "pages"), "*.png"));
+        Assert.Empty(Pngs(lockedDir));
 
         h.Drag(20, 20, 200, 150);
         Assert.StartsWith("open.pdf | 本页框 1", h.Status);
@@ -108,13 +108,13 @@ public class JobTests
         h.Answer(Harness.FileName(pdf));
         h.Click("btnOpen");
         h.WaitFor(() => h.Status.Contains("全文框 1"));
-        Assert.Single(Pngs(h));
+        Assert.Single(Pngs(h.WorkDir));
 
         h.Click("btnReprep");
         h.WaitFor(() => h.Status.Contains("全文框 0"));
         Assert.Empty(h.Regions);
         Assert.False(File.Exists(Path.Combine(h.WorkDir, "regions.json")));
-        Assert.Equal(2, Pngs(h).Length);
+        Assert.Equal(2, Pngs(h.WorkDir).Length);
     });
 
     [Fact]
@@ -235,7 +235,7 @@ public class JobTests
 
         var work = Path.Combine(h.WorkDir, "work.pdf");
         Assert.Equal(new[] { "One", "Three" }, Harness.PageTexts(work));
-        Assert.Equal(new[] { "p-1.png", "p-3.png" }, Pngs(h).Select(Path.GetFileName).OrderBy(n => n));
+        Assert.Equal(new[] { "p-1.png", "p-3.png" }, Pngs(h.WorkDir).Select(Path.GetFileName).OrderBy(n => n));
         Assert.Contains("p-3.png", File.ReadAllText(Path.Combine(h.WorkDir, "data.json")));
         Assert.Equal(new[] { (0, "one"), (1, "three") }, h.Regions.Select(r => (r.Page, r.Text)));
         Assert.Equal(new[] { 0, 1 }, h.SavedRegions().Select(r => r.GetProperty("pg").GetInt32()));
