@@ -207,8 +207,8 @@ sealed class MainForm : Form
             if (rd.code != 0 || !File.Exists(decrypted)) return PrepResult.Locked;
 
             // 复制到原文件同目录，原名+"-decrypted"后缀
-            var sameDir = Path.Combine(Path.GetDirectoryName(pdf)!, Path.GetFileNameWithoutExtension(pdf) + "-decrypted.pdf");
-            try { File.Copy(decrypted, sameDir, overwrite: true); note = "原文件加密、空口令可解，已存解密版在其原文件夹。"; }
+            var savePath = Path.Combine(Path.GetDirectoryName(pdf)!, Path.GetFileNameWithoutExtension(pdf) + "-decrypted.pdf");
+            try { File.Copy(decrypted, savePath, overwrite: true); note = "原文件加密、空口令可解，已存解密版在其原文件夹。"; }
             catch { note = "原文件加密、空口令可解，解密版未能存入其原文件夹。"; }
             renderPdf = decrypted;
         }
@@ -406,10 +406,10 @@ sealed class MainForm : Form
             return;
         }
 
-        var n = new Region { Page = cur, X = r.X, Y = r.Y, W = r.Width, H = r.Height, Text = "" };
-        regions.Add(n);
+        var reg = new Region { Page = cur, X = r.X, Y = r.Y, W = r.Width, H = r.Height, Text = "" };
+        regions.Add(reg);
         SaveRegions();
-        SelectRegion(n);
+        SelectRegion(reg);
         pic.Invalidate();
         UpdateStatus();
     }
@@ -564,11 +564,11 @@ sealed class MainForm : Form
     {
         cur = i;
         selRegion = null;
-        var fs = new MemoryStream(File.ReadAllBytes(pages[i].Img));
+        var ms = new MemoryStream(File.ReadAllBytes(pages[i].Img));
         // The previous page bitmap is released before it is replaced, so flipping pages does not
         // pile up GDI images.
         pic.Image?.Dispose();
-        pic.Image = new Bitmap(fs);
+        pic.Image = new Bitmap(ms);
 
         lblPage.Text = $"第{i + 1}/{pages.Count}页";
         SelectRegion(null);

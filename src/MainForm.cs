@@ -510,7 +510,7 @@ sealed class MainForm : Form
         try { File.Delete(pngToDrop); } catch { }
         SaveData();
         regions.RemoveAll(x => x.Page == cur);
-        foreach (var rr in regions) if (rr.Page > cur) rr.Page--;
+        foreach (var reg in regions) if (reg.Page > cur) reg.Page--;
         SaveRegions();
         ShowPage(Math.Min(cur, pages.Count - 1));
         lblStatus.Text = $"已删除第{n}页（原文件未动）。";
@@ -582,9 +582,9 @@ sealed class MainForm : Form
                 var cropPath = Path.Combine(workDir, "crop.png");
                 crop.Save(cropPath, ImageFormat.Png);
 
-                var x = RunTool(tesseractExe, cropPath, "stdout",
-                                "--tessdata-dir", tessdata, "-l", "chi_sim+eng", "--psm", "6");
-                return x.Code == 0 ? x.Out : null;
+                var ocr = RunTool(tesseractExe, cropPath, "stdout",
+                                  "--tessdata-dir", tessdata, "-l", "chi_sim+eng", "--psm", "6");
+                return ocr.Code == 0 ? ocr.Out : null;
             });
 
             if (text is null) { MessageBox.Show("识别失败：引擎出错。"); return; }
@@ -622,9 +622,9 @@ sealed class MainForm : Form
     {
         cur = i;
         selRegion = null;
-        var fs = new MemoryStream(File.ReadAllBytes(pages[i].Img));
+        var ms = new MemoryStream(File.ReadAllBytes(pages[i].Img));
         pic.Image?.Dispose();
-        pic.Image = new Bitmap(fs);
+        pic.Image = new Bitmap(ms);
         lblPage.Text = $"第{i + 1}/{pages.Count}页";
         SelectRegion(null);
         UpdateStatus();
