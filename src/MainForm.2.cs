@@ -136,8 +136,7 @@ sealed class MainForm : Form
         if (force)
         {
             if (File.Exists(dataJson)) File.Delete(dataJson);
-            var rg = Path.Combine(workDir, "regions.json");
-            if (File.Exists(rg)) File.Delete(rg);
+            if (File.Exists(RegionsPath)) File.Delete(RegionsPath);
         }
 
         // Rendering runs only when data.json is missing, so reopening a processed file reuses its
@@ -376,8 +375,7 @@ sealed class MainForm : Form
     void PicMouseMove(object? sender, MouseEventArgs e)
     {
         if (!dragging || cur < 0) return;
-        var cur2 = ToImage(e.Location);
-        dragRectImg = Normalize(dragStartImg, cur2);
+        dragRectImg = Normalize(dragStartImg, ToImage(e.Location));
         pic.Invalidate();
     }
 
@@ -520,8 +518,7 @@ sealed class MainForm : Form
             // Tesseract ends its output with a form feed. Line endings are first collapsed to \n
             // and then expanded, so existing \r\n pairs are not doubled into \r\r\n, and the
             // multiline TextBox shows CRLF breaks.
-            var text = ocrText.Replace("\f", "").Trim().Replace("\r\n", "\n").Replace("\n", "\r\n");
-            r.Text = text;
+            r.Text = ocrText.Replace("\f", "").Trim().Replace("\r\n", "\n").Replace("\n", "\r\n");
             SaveRegions();
         }
         catch (Exception ex)

@@ -160,8 +160,7 @@ sealed class MainForm : Form
         if (force)
         {
             if (File.Exists(dataJson)) File.Delete(dataJson);
-            var rj = Path.Combine(workDir, "regions.json");
-            if (File.Exists(rj)) File.Delete(rj);
+            if (File.Exists(RegionsPath)) File.Delete(RegionsPath);
         }
 
         if (!File.Exists(dataJson))
@@ -562,7 +561,7 @@ sealed class MainForm : Form
     // ─────────────────────────────── OCR
     async Task RunRegionOcr(Region r)
     {
-        if (ocrBusy) return; // 正在识别时挡掉别的右键，防并发写 crop.png/txt
+        if (ocrBusy) return; // 正在识别时挡掉别的右键，防并发写 crop.png
         var tools = Path.Combine(AppContext.BaseDirectory, "tools");
         var tesseractExe = Path.Combine(tools, "tesseract", "tesseract.exe");
         var tessdata = Path.Combine(tools, "tessdata");
@@ -577,7 +576,7 @@ sealed class MainForm : Form
             var text = await Task.Run(() =>
             {
                 using var img = new Bitmap(page.Img);
-                var rect = new System.Drawing.Rectangle(r.X, r.Y, r.W, r.H);
+                var rect = new Rectangle(r.X, r.Y, r.W, r.H);
                 using var crop = img.Clone(rect, img.PixelFormat);
                 var cropPath = Path.Combine(workDir, "crop.png");
                 crop.Save(cropPath, ImageFormat.Png);
